@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Management.Automation;
+using System.Management.Automation.Internal;
 using System.Management.Automation.Runspaces;
 using System.Management.Automation.Host;
 using System.Runtime.InteropServices;
@@ -302,9 +303,10 @@ namespace informant_cmdlet
                 throw new COMException("Cmdlet pipeline reader timed out", WBEM_E_TIMED_OUT);
             }
             PSObject pso;
-            // Read can return null when no object is available, so the loop goes round and checks
-            // the count and end of output again.
-            if((pso = myPipeline.Output.Read()) != null)
+            // Read can return null or, once output has ended, AutomationNull.Value when no object
+            // is available; neither is an object, so the loop goes round and checks the count and
+            // end of output again.
+            if((pso = myPipeline.Output.Read()) != null && pso != AutomationNull.Value)
             {
                 myPSInstances.Add(new PSInstance(pso));
             }
