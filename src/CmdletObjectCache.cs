@@ -112,7 +112,7 @@ namespace informant_cmdlet
           }
           // The object is fetched before the "#" check, so "#" still throws past the last object
           // and can end the enumeration in getInstanceMapping.
-          PSInstance psjob = cmd.Get(instance, myCmdletQueryTimeout);
+          PSInstance psInstance = cmd.Get(instance, myCmdletQueryTimeout);
 
           // if -instance #
           if (property == "#")
@@ -120,7 +120,7 @@ namespace informant_cmdlet
             return instance;
           }
           
-          return psjob.get(property, myMinimumQueryRate);
+          return psInstance.get(property, myMinimumQueryRate);
         }
 
         // Mark instances changed only once per cmdlet per runspace
