@@ -7,12 +7,12 @@ using System.Management.Automation.Runspaces;
 using System.Management.Automation.Host;
 using System.Runtime.InteropServices;
 
-/// <summary>
-/// Class to store name-index mapping for one container.
-/// The class is public as it is used as member.
-/// </summary>
 namespace informant_cmdlet
 {
+    /// <summary>
+    /// Class to store name-index mapping for one container.
+    /// The class is public as it is used as member.
+    /// </summary>
     [ClassInterface(ClassInterfaceType.None)]
     [Guid("d4c8c88e-1a29-483a-8c99-42074382d1d4")]
     public class NameIndexArray
