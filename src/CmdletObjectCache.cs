@@ -140,20 +140,20 @@ namespace informant_cmdlet
             List<int>    lIndexes = new List<int>();
             try
             {
-              // This loop ends only when an exception is thrown, normally the end of pipeline from
-              // PSInstanceCache.Get. Any other error, such as an invalid property, ends it too,
-              // possibly with empty arrays.
+              // This loop ends when PSInstanceCache.Get throws the end of pipeline. A null name is
+              // listed as an empty string.
               for(int instance = 1;;instance++)
               {
-                lNames.Add(getValue(command, property, instance).ToString());
+                lNames.Add(Convert.ToString(getValue(command, property, instance)));
                 // Indexes match getValue's 1-based instance numbers. For example, three objects
                 // give indexes {1, 2, 3} with their names in the same order.
                 lIndexes.Add(instance);
               }
             }
-            catch (Exception)
+            catch (COMException ex) when (ex.ErrorCode == PSInstanceCache.WBEM_S_FALSE)
             {
-              // Error thrown means end of pipeline.
+              // Only the end of pipeline ends the listing. Other errors, such as a timeout or an
+              // invalid property, reach the caller, and no mapping is kept.
             }
             nia = new NameIndexArray(lNames, lIndexes);
             // The mapping is kept until getValue rebuilds this command's cache.
@@ -224,7 +224,7 @@ namespace informant_cmdlet
     /// </summary>
     class PSInstanceCache
     {
-        protected const int WBEM_S_FALSE = 1;
+        public const int WBEM_S_FALSE = 1;
         protected const int WBEM_E_TIMED_OUT = unchecked ((int)0x80041069);
 
         protected Pipeline  myPipeline;

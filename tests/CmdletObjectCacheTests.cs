@@ -54,6 +54,20 @@ public class CmdletObjectCacheTests
     }
 
     [Fact]
+    public void GetInstanceMappingListsNullNamesAndReportsATimeoutInsteadOfAShortMapping()
+    {
+        iCmdletClass cache = Create(cmdletQueryTimeout: 500);
+        string nulls = "[pscustomobject]@{N='a'}, [pscustomobject]@{N=$null}, [pscustomobject]@{N='c'}";
+        string slow = "1; Start-Sleep -Milliseconds 1500; 2";
+
+        cache.getInstanceMapping(nulls, "N", out string[] names, out int[] indexes);
+        Assert.Equal(new[] { "a", "", "c" }, names);
+        COMException ex = Assert.Throws<COMException>(() => cache.getInstanceMapping(slow, "#", out names, out indexes));
+        Assert.Equal(unchecked((int)0x80041069), ex.HResult);
+        Assert.True(cache.hasInstancesChanged(slow));
+    }
+
+    [Fact]
     public void GetValueReadsThePropertyOfObjectN()
     {
         iCmdletClass cache = Create();
